@@ -123,6 +123,9 @@ namespace BravaTo
             mDataReceivedDelegate = new VoidDelegate(OnDataReceived);
 
             mZalneviaHandle = ZalneviaCreate();
+
+            mThread = new Thread(WaitNewData);
+            mThread.Start();
         }
 
         #endregion Constructor
