@@ -8,6 +8,7 @@
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
+#include <string.h>
 #include <time.h>
 
 #define IDS 8
@@ -183,17 +184,14 @@ int ZalneviaSetProperty(void *aHandle, uint32_t aId, uint32_t aIndex, double aVa
 static int CopyConfiguration(Zalnevia *aDevice, int aWrite)
 {
     int lResult = -3;
-    int lId, lIndex;
 
     pthread_mutex_lock(&sLock);
     if (aDevice->mConnected)
     {
-        for (lId = 0; lId < IDS; lId++)
-            for (lIndex = 0; lIndex < INDEXES; lIndex++)
-                if (aWrite)
-                    aDevice->mSaved[lId][lIndex] = aDevice->mValues[lId][lIndex];
-                else
-                    aDevice->mValues[lId][lIndex] = aDevice->mSaved[lId][lIndex];
+        if (aWrite)
+            memcpy(aDevice->mSaved, aDevice->mValues, sizeof(aDevice->mSaved));
+        else
+            memcpy(aDevice->mValues, aDevice->mSaved, sizeof(aDevice->mValues));
         aDevice->mModified = 0;
         lResult = 0;
     }
