@@ -135,12 +135,22 @@ namespace BravaTo
         private void ReleaseResources()
         {
             if (mThread != null && mThread.IsAlive)
+            {
                 mThread.Abort();
+                // The abort is raised only once the thread leaves the native wait, so it is awaited.
+                mThread.Join();
+            }
 
             mControl = null;
 
-            // The native handle is destroyed last, after the thread that uses it has been stopped.
-            ZalneviaDestroy(mZalneviaHandle);
+            // The native handle is destroyed last, after the thread that uses it has been stopped,
+            // and only once.
+            if (mZalneviaHandle != IntPtr.Zero)
+                ZalneviaDestroy(mZalneviaHandle);
+            mZalneviaHandle = IntPtr.Zero;
+
+            if (mCallbackHandle.IsAllocated)
+                mCallbackHandle.Free();
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool aDisposing)
@@ -246,7 +256,10 @@ namespace BravaTo
             // The worker thread is stopped first so it does not wait on the driver while the
             // connection is torn down.
             if (mThread != null && mThread.IsAlive)
+            {
                 mThread.Abort();
+                mThread.Join();
+            }
 
             ZalneviaDisconnect(mZalneviaHandle);
         }

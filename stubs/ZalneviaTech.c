@@ -18,7 +18,7 @@
 
 typedef struct
 {
-    int mConnected, mTransferring, mRecording, mModified, mWaiters;
+    int mConnected, mTransferring, mRecording, mModified, mWaiters, mAlive;
     uint64_t mRecords, mCursor;
     double mValues[IDS][INDEXES], mSaved[IDS][INDEXES];
     struct timespec mNextBlock;
@@ -72,7 +72,7 @@ void *ZalneviaCreate(void)
 {
     Zalnevia *lDevice = calloc(1, sizeof(Zalnevia));
 
-    lDevice->mConnected = lDevice->mTransferring = lDevice->mRecording = 1;
+    lDevice->mConnected = lDevice->mTransferring = lDevice->mRecording = lDevice->mAlive = 1;
     lDevice->mNextBlock = Later(BLOCK_MS);
     return lDevice;
 }
@@ -80,13 +80,16 @@ void *ZalneviaCreate(void)
 void ZalneviaDestroy(void *aHandle)
 {
     Zalnevia *lDevice = aHandle;
+    int lInUse;
 
     pthread_mutex_lock(&sLock);
-    lDevice->mTransferring = 0;
-    pthread_cond_broadcast(&sChanged);
-    while (lDevice->mWaiters > 0)
-        pthread_cond_wait(&sChanged, &sLock);
+    lInUse = lDevice->mWaiters > 0;
     pthread_mutex_unlock(&sLock);
+    /* A handle that a WaitForData call still uses, or that was destroyed before, must not be
+       freed: stop here rather than let that call read freed memory or corrupt the heap. */
+    if (lInUse || !lDevice->mAlive)
+        abort();
+    lDevice->mAlive = 0;
     free(lDevice);
 }
 

@@ -164,6 +164,7 @@ namespace BravaTo.Tests
             {
                 lDevice.Disconnect();
                 Assert.False(lDevice.Connected);
+                lDevice.Dispose();
             }
         }
     }
