@@ -148,7 +148,6 @@ int ZalneviaWaitForData(void *aHandle, uint32_t aTimeout)
         pthread_cond_timedwait(&sChanged, &sLock, Before(lDevice->mNextBlock, lLimit) ? &lDevice->mNextBlock : &lLimit);
     }
     lDevice->mWaiters--;
-    pthread_cond_broadcast(&sChanged);
     pthread_mutex_unlock(&sLock);
     return lResult;
 }
