@@ -153,7 +153,7 @@ namespace BravaTo
                 mCallbackHandle.Free();
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool aDisposing)
+        protected virtual void Dispose(bool aDisposing)
         {
             if (aDisposing)
             {
@@ -186,13 +186,11 @@ namespace BravaTo
         {
             // The driver reports true as 0, so a zero return maps to true. The same holds for
             // ConfigurationModified and Recording.
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return ZalneviaGetConnected(mZalneviaHandle) == 0; }
         }
 
         public bool ConfigurationModified
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return ZalneviaGetConfigurationModified(mZalneviaHandle) == 0; }
         }
 
@@ -208,7 +206,6 @@ namespace BravaTo
 
         public bool Recording
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return ZalneviaGetRecording(mZalneviaHandle) == 0; }
         }
 
@@ -220,7 +217,7 @@ namespace BravaTo
 
         #region Public methods
 
-        public void SetProperty(Properties aId, uint aIndex, [MarshalAs(UnmanagedType.U1)] bool aValue)
+        public void SetProperty(Properties aId, uint aIndex, bool aValue)
         {
             int lError;
 
@@ -288,7 +285,6 @@ namespace BravaTo
                 throw new InvalidOperationException();
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool StepForward()
         {
             // Only -6 throws. Otherwise the method returns true.
@@ -297,7 +293,6 @@ namespace BravaTo
             return true;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool StepBackward()
         {
             if (-6 == ZalneviaStepBackward( mZalneviaHandle))
