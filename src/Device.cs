@@ -316,11 +316,9 @@ namespace BravaTo
         {
             if (mControl.InvokeRequired)
             {
-                IAsyncResult lResult;
-
                 // BeginInvoke queues the event on the control's thread and returns without
                 // waiting. The data level argument is not passed on.
-                lResult = mControl.BeginInvoke(mDataReceivedDelegate);
+                mControl.BeginInvoke(mDataReceivedDelegate);
             }
             else
             {
@@ -330,14 +328,12 @@ namespace BravaTo
 
         private void OnDataReceived()
         {
-            EventArgs e = new EventArgs();
-
             // The handler is copied to a local so an unsubscribe between the null check and the
             // call cannot leave it null.
             DataReceivedEventHandler lHandler = DataReceived;
 
             if (lHandler != null)
-                lHandler(this, e);
+                lHandler(this, new EventArgs());
         }
 
         private void WaitNewData()
@@ -360,9 +356,7 @@ namespace BravaTo
                     // Invoke in the GUI thread
                     if (mControl.InvokeRequired)
                     {
-                        IAsyncResult result;
-
-                        result = mControl.BeginInvoke(mDataReceivedDelegate);
+                        mControl.BeginInvoke(mDataReceivedDelegate);
                     }
                     else
                     {
